@@ -15,10 +15,9 @@ public sealed class StubServer : IDisposable
 
     public StubServer()
     {
-        var testBin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        var configuration = Path.GetFileName(Path.GetDirectoryName(testBin));
-        var dll = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(testBin)))))!,
-            "stubs", "MelvaVanApi", "bin", configuration, "net10.0", "MelvaVanApi.dll");
+        // Built in the same configuration as the tests, whose folder is bin/<configuration>/net48.
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)));
+        var dll = Path.Combine(UiTest.RepoRoot, "stubs", "MelvaVanApi", "bin", configuration, "net10.0", "MelvaVanApi.dll");
         var listening = new TaskCompletionSource<string>();
         _process = new Process
         {

@@ -17,7 +17,7 @@ namespace MelvaVan.Win.Tests;
 /// </summary>
 public abstract class UiTest : IDisposable
 {
-    protected static readonly string RepoRoot = FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
+    internal static readonly string RepoRoot = FindRepoRoot(AppDomain.CurrentDomain.BaseDirectory);
     protected static readonly string OpenVpnStandIn = Path.Combine(RepoRoot, "stubs", "openvpn", "openvpn.exe");
 
     protected readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melvavan-test-" + Guid.NewGuid().ToString("N"))).FullName;
