@@ -38,7 +38,8 @@ app.MapPost("/admin/provision", async (HttpRequest request) =>
 
 app.MapPost("/api/client/profile", (HttpRequest request, ProfileRequest body) =>
 {
-    if (!apiKeys.ContainsKey(request.Headers["X-Api-Key"].ToString()))
+    var apiKey = request.Headers["X-Api-Key"].ToString();
+    if (!apiKeys.ContainsKey(apiKey))
     {
         return Error(401, "Invalid API key.");
     }
@@ -57,7 +58,7 @@ app.MapPost("/api/client/profile", (HttpRequest request, ProfileRequest body) =>
         return Error(400, "mlKemPublicKey is not a valid ML-KEM-768 public key.");
     }
 
-    profiles[ovpnId] = new Profile(request.Headers["X-Api-Key"].ToString(), Revoked: false);
+    profiles[ovpnId] = new Profile(apiKey, Revoked: false);
     return Results.Json(new { ovpnId, profileName, ct = sealedProfile.Ct, n = sealedProfile.N, t = sealedProfile.T, d = sealedProfile.D });
 });
 
