@@ -136,6 +136,17 @@ public class ConnectionPanelTests : UiTest, IClassFixture<StubServer>
     }
 
     [Fact]
+    public void A_cancelled_save_revokes_the_issued_profile()
+    {
+        using var form = ShowConnectionPanel();
+        Find<CheckBox>(form, box => box.Text == "Save .ovpn file instead of connecting").Checked = true;
+        Click(form, "Connect");
+        PumpUntil(() => Log(form).Contains("VPN profile save was cancelled by the user."));
+        Assert.Empty(Saved.CurrentProfileId);
+        Assert.Equal(HttpStatusCode.NotFound, RevokeOnServer(Regex.Match(Log(form), @"ovpnId=(\w+)").Groups[1].Value));
+    }
+
+    [Fact]
     public void Revoke_clears_the_current_profile()
     {
         var (form, _) = SaveProfile();

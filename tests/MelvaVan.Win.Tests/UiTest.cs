@@ -13,7 +13,8 @@ namespace MelvaVan.Win.Tests;
 /// <summary>
 /// Each test gets its own empty application data folder, so the user's real credentials are never
 /// touched, no OpenVPN under Program Files, and a timer that answers every modal dialog (a file
-/// dialog gets FileToChoose, a message box DialogAnswer) so that no test waits on one.
+/// dialog gets FileToChoose, or is cancelled without one; a message box DialogAnswer) so that no
+/// test waits on one.
 /// </summary>
 public abstract class UiTest : IDisposable
 {
@@ -56,7 +57,7 @@ public abstract class UiTest : IDisposable
             if (accept is not null)
             {
                 dialog.Controls.OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = FileToChoose;
-                accept.PerformClick();
+                (FileToChoose is null ? dialog.Controls.OfType<Button>().First(button => button.Text == "Cancel") : accept).PerformClick();
             }
             else
             {
@@ -82,6 +83,8 @@ public abstract class UiTest : IDisposable
 
     protected static MainForm ShowMainForm()
     {
+        // Mono's Control constructor would otherwise put a WindowsFormsSynchronizationContext in its place.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
         SynchronizationContext.SetSynchronizationContext(UiContext);
         var form = new MainForm();
         form.Show();

@@ -357,10 +357,11 @@ public sealed partial class ConnectionPanel : UserControl
             if (SaveProfileModeEnabled)
             {
                 var saved = await SaveProfileToFileAsync(downloadedProfile, ovpnBytes);
-                // A cancelled dialog returns without recording the issued profile as the current
-                // assignment.
+                // A cancelled dialog records nothing, so the issued profile is revoked at once, as
+                // on a failure, and no assignment is left behind on the server.
                 if (saved is null)
                 {
+                    await TryRevokeIssuedProfileAsync(cred, downloadedProfile.OvpnId);
                     SetState(ConnectionState.Disconnected);
                     AppendLog("VPN profile save was cancelled by the user.");
                     return;
