@@ -26,7 +26,7 @@ public sealed partial class ConnectionPanel : UserControl
     private readonly CheckBox _enableLoggingCheckBox;
     private readonly TextBox _logTextBox;
     private readonly Button _connectButton;
-    private readonly Button _settingsButton;
+    private readonly Button _browseOpenVpnButton;
     private readonly Button _reprovisionButton;
     private readonly Button _revokeButton;
     private readonly CheckBox _saveProfileCheckBox;
@@ -146,7 +146,7 @@ public sealed partial class ConnectionPanel : UserControl
         };
         _saveProfileCheckBox.CheckedChanged += OnSaveProfileCheckBoxChanged;
 
-        _settingsButton = new Button
+        _browseOpenVpnButton = new Button
         {
             Text = "Browse for OpenVPN...",
             Height = 30,
@@ -154,7 +154,7 @@ public sealed partial class ConnectionPanel : UserControl
             Anchor = AnchorStyles.Top | AnchorStyles.Left,
             Margin = new Padding(0, 0, 0, 8)
         };
-        _settingsButton.Click += OnBrowseOpenVpn;
+        _browseOpenVpnButton.Click += OnBrowseOpenVpn;
 
         var buttonRow = new FlowLayoutPanel
         {
@@ -166,7 +166,7 @@ public sealed partial class ConnectionPanel : UserControl
         };
         buttonRow.Controls.Add(_reprovisionButton);
         buttonRow.Controls.Add(_revokeButton);
-        buttonRow.Controls.Add(_settingsButton);
+        buttonRow.Controls.Add(_browseOpenVpnButton);
 
         var primaryRow = new FlowLayoutPanel
         {
@@ -254,7 +254,7 @@ public sealed partial class ConnectionPanel : UserControl
             !_isBusy &&
             cred is not null &&
             !string.IsNullOrWhiteSpace(cred.CurrentProfileId);
-        _settingsButton.Enabled = !_isBusy;
+        _browseOpenVpnButton.Enabled = !_isBusy;
         _reprovisionButton.Enabled = !_isBusy;
 
         UpdateStateDisplay();
