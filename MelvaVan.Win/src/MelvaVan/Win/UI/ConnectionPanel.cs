@@ -336,7 +336,7 @@ public sealed partial class ConnectionPanel : UserControl
             // Any profile still recorded from an earlier session is revoked before a new one is
             // requested. If that revoke throws, nothing has been issued yet, so the catch block
             // skips the cleanup revoke and only resets state.
-            await RevokeAllPreviousProfilesAsync(cred);
+            await RevokePreviousProfileAsync(cred);
             AppendLog("Generating a fresh PQ public key for the VPN profile request.");
             var publicKeyBase64 = await _provisioning.GeneratePublicKeyBase64Async();
             if (string.IsNullOrWhiteSpace(publicKeyBase64))
@@ -575,7 +575,7 @@ public sealed partial class ConnectionPanel : UserControl
         }
     }
 
-    private async Task RevokeAllPreviousProfilesAsync(Credentials credentials)
+    private async Task RevokePreviousProfileAsync(Credentials credentials)
     {
         // Revoke the current profile if one is assigned
         if (!string.IsNullOrWhiteSpace(credentials.CurrentProfileId))
