@@ -1,6 +1,5 @@
 using MelvaVan.Win.Models;
 using MelvaVan.Win.Services;
-using MelvaVan.Win.UI;
 using System;
 using System.Drawing;
 using System.IO;
