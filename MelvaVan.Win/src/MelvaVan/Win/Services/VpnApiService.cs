@@ -97,7 +97,7 @@ public sealed class VpnApiService
         }
 
         // The API key goes out as a default header on every request from this client.
-        var client = new HttpClient
+        return new HttpClient
         {
             BaseAddress = BuildBaseUri(credentials.ApiUrl),
             DefaultRequestHeaders =
@@ -105,8 +105,6 @@ public sealed class VpnApiService
                 { "X-Api-Key", credentials.ApiKey }
             }
         };
-
-        return client;
     }
 
     private static Uri BuildBaseUri(string apiUrl)
