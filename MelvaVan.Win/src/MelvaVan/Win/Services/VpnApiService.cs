@@ -140,13 +140,6 @@ public sealed class VpnApiService
                 return error.Error;
             }
         }
-        catch (JsonException)
-        {
-            if (!string.IsNullOrWhiteSpace(responseText))
-            {
-                return $"Server returned {(int)statusCode}: {responseText}";
-            }
-        }
         catch
         {
             if (!string.IsNullOrWhiteSpace(responseText))
